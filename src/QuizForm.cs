@@ -248,7 +248,7 @@ public sealed class WebServer:IDisposable
         if(!allowed.Contains(resource)){await Write(stream,404,"text/plain","Not found"u8.ToArray(),ct);return;}
         // "/app.js" becomes the manifest name "web.app.js". A listed file that is not embedded
         // gets 404 on the next line.
-        await using var file=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("web."+resource[1..]);
+        using var file=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("web."+resource[1..]);
         if(file is null){await Write(stream,404,"text/plain","Not found"u8.ToArray(),ct);return;}
         using var memory=new MemoryStream();await file.CopyToAsync(memory,ct);
         // Files ending in .js or .css get their own types, and everything else listed, which is
