@@ -99,7 +99,10 @@ static KeySym vk_keysym(uint16_t vk)
     return vk;
 }
 
-/* Presses or releases a keysym; one the keymap lacks is put on a spare keycode first. */
+/*
+ * Presses or releases a keysym; one the keymap lacks is put on a spare keycode first, which clients
+ * that reread the keymap on MappingNotify type; Mono keeps the keymap it read at start.
+ */
 static void key(KeySym sym, int down)
 {
     static KeyCode spare; KeyCode code = XKeysymToKeycode(dpy, sym); int shift = 0;
