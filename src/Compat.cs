@@ -14,6 +14,7 @@ static class ApplicationConfiguration
 
 static class CompatExtensions
 {
+    /// <summary>double.IsFinite, which Jev.Parse and Rules call, arrived after net48.</summary>
     extension(double) { public static bool IsFinite(double d) => !double.IsNaN(d) && !double.IsInfinity(d); }
 
     /// <summary>Stopping the listener ends a pending accept, so cancellation stops it.</summary>
