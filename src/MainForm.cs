@@ -24,7 +24,7 @@ public sealed class MainForm : Form
     /// <summary>Set while a run or macro goes on, so Stop and the hotkey can cancel it and a second one cannot start.</summary>
     private CancellationTokenSource? running;
     /// <summary>The steps the last run executed, which Save macro writes.</summary>
-    internal List<PilotAction> steps = [];
+    private List<PilotAction> steps = [];
     private readonly string? demo;
 
     private static Button Make(string text) => new() { Text = text, AutoSize = true };
@@ -67,7 +67,7 @@ public sealed class MainForm : Form
     protected override void WndProc(ref Message m) { if (m.Msg == WM_HOTKEY && (int)m.WParam == HotKeyId) running?.Cancel(); base.WndProc(ref m); }
 
     /// <summary>Counts down so the user can bring the target to the front, then takes the foreground window.</summary>
-    internal async Task PickTarget()
+    private async Task PickTarget()
     {
         for (var i = 3; i > 0; i--) { targetLabel.Text = $"Switch to the target window… {i}"; await Task.Delay(1000); }
         target = Desktop.GetForegroundWindow(); targetLabel.Text = Desktop.Title(target);

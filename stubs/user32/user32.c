@@ -47,13 +47,14 @@ uintptr_t GetForegroundWindow(void)
     return top;
 }
 
-int IsWindow(uintptr_t h) { XWindowAttributes a; failed = 0; return h && display() && XGetWindowAttributes(dpy, h, &a) && !failed; }
+/* Reads the window's attributes; fails for a handle that is not a live window. */
+static int attributes(uintptr_t h, XWindowAttributes *a) { failed = 0; return h && display() && XGetWindowAttributes(dpy, h, a) && !failed; }
+int IsWindow(uintptr_t h) { XWindowAttributes a; return attributes(h, &a); }
 
 int GetWindowRect(uintptr_t h, RECT *r)
 {
     XWindowAttributes a; Window child; int x, y;
-    if (!IsWindow(h) || !XTranslateCoordinates(dpy, h, DefaultRootWindow(dpy), 0, 0, &x, &y, &child)) return 0;
-    XGetWindowAttributes(dpy, h, &a);
+    if (!attributes(h, &a) || !XTranslateCoordinates(dpy, h, DefaultRootWindow(dpy), 0, 0, &x, &y, &child)) return 0;
     r->Left = x; r->Top = y; r->Right = x + a.width; r->Bottom = y + a.height; return 1;
 }
 
@@ -75,8 +76,8 @@ int GetWindowText(uintptr_t h, char *text, int count)
 /* Raises the window and puts the pointer inside it, which gives it the focus. */
 int SetForegroundWindow(uintptr_t h)
 {
-    XWindowAttributes a; Window top = IsWindow(h) ? toplevel(h) : 0;
-    if (!top || !XGetWindowAttributes(dpy, h, &a)) return 0;
+    XWindowAttributes a; Window top = attributes(h, &a) ? toplevel(h) : 0;
+    if (!top) return 0;
     XRaiseWindow(dpy, top);
     XWarpPointer(dpy, None, h, 0, 0, 0, 0, a.width / 2, a.height / 2);
     XSync(dpy, False); return 1;
