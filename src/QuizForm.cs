@@ -151,7 +151,7 @@ public static class SelfTests
         try{usage.Reserve("gemini-3.5-flash-lite");throw new Exception("Cap not enforced.");}catch(InvalidOperationException){assertions++;}
         // On the next day Used must read 0, while the cap of 2 carries over.
         day="2026-09-20";if(usage.Read().Used!=0||usage.Read().Cap!=2)throw new Exception("Daily reset failed.");assertions++;File.Delete(usageFile);
-        File.WriteAllText(output,System.Text.Json.JsonSerializer.Serialize(new{ok=true,assertions},Rules.Json));
+        File.WriteAllText(output,JsonSerializer.Serialize(new{ok=true,assertions},Rules.Json));
     }
 }
 /// <summary>A single user's quota, stored locally for that account.</summary>
