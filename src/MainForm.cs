@@ -110,6 +110,13 @@ public sealed class MainForm : Form
         Log("Macro finished.");
     });
 
+    /// <summary>The answer to a Quiz sprint question such as "What is 7 − 3?".</summary>
+    internal static int RightAnswer(string question)
+    {
+        var m = Regex.Match(question, @"(\d+) (.) (\d+)"); int a = int.Parse(m.Groups[1].Value), b = int.Parse(m.Groups[3].Value);
+        return m.Groups[2].Value switch { "+" => a + b, "×" => a * b, _ => a - b };
+    }
+
     /// <summary>Opens a quiz, makes it the target and answers each question by a real click, then writes the score.</summary>
     private async Task PlayDemo()
     {
@@ -120,12 +127,9 @@ public sealed class MainForm : Form
             while (!sprint.Finished)
             {
                 await Task.Delay(100); if (sprint.Waiting || sprint.Finished) continue;
-                var m = Regex.Match(sprint.QuestionText, @"(\d+) (.) (\d+)"); int a = int.Parse(m.Groups[1].Value), b = int.Parse(m.Groups[3].Value);
-                var right = m.Groups[2].Value switch { "+" => a + b, "×" => a * b, _ => a - b };
-                var button = sprint.AnswerButtons.First(x => x.Text.EndsWith("  " + right)); var r = button.RectangleToScreen(button.ClientRectangle);
-                // Screen pixels map into the frame the same way Observe maps a control's center.
+                // The click is the one Jev.Observe offers for the button labelled with the right answer.
                 var frame = Desktop.Capture(target);
-                await Desktop.Execute(new("click", (r.Left + r.Width / 2 - frame.Bounds.Left) * frame.Width / (double)frame.Bounds.Width, (r.Top + r.Height / 2 - frame.Bounds.Top) * frame.Height / (double)frame.Bounds.Height), frame, CancellationToken.None);
+                await Desktop.Execute(Jev.Observe(frame, "").Choices.Values.First(o => o.Label.EndsWith("  " + RightAnswer(sprint.QuestionText))).Action, frame, CancellationToken.None);
                 // The click arrives through the X server; waiting for it keeps one click per question.
                 for (var i = 0; i < 100 && !sprint.Waiting && !sprint.Finished; i++) await Task.Delay(20);
             }

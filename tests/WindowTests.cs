@@ -2,7 +2,6 @@
  * The main window's jobs, in this process: a Jev run on the Quiz sprint window through the Jev
  * stand-in, macros saved and replayed on it, the daily cap, the Quiz sprint button and a lost target.
  */
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Pilot.Tests;
@@ -71,9 +70,7 @@ public class WindowTests
         using var form = new MainForm(null); form.Show();
         form.quiz.PerformClick();
         using var quiz = Application.OpenForms.OfType<QuizForm>().Last();
-        var m = Regex.Match(quiz.QuestionText, @"(\d+) (.) (\d+)"); int a = int.Parse(m.Groups[1].Value), b = int.Parse(m.Groups[3].Value);
-        var right = m.Groups[2].Value switch { "+" => a + b, "×" => a * b, _ => a - b };
-        quiz.AnswerButtons.First(x => x.Text.EndsWith("  " + right)).PerformClick();
+        quiz.AnswerButtons.First(x => x.Text.EndsWith("  " + MainForm.RightAnswer(quiz.QuestionText))).PerformClick();
         Assert.Equal(1, quiz.Correct);
     });
 
